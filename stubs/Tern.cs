@@ -9,6 +9,7 @@ using System.Drawing.Imaging;
 using System.Drawing.Printing;
 using System.IO;
 using System.Net;
+using System.Text;
 using System.Text.RegularExpressions;
 
 namespace SubSystems.TE {
@@ -362,7 +363,7 @@ namespace SubSystems.TE {
 
 		static string RtfText(string rtf)
 		{
-			System.Text.StringBuilder text = new System.Text.StringBuilder();
+			StringBuilder text = new StringBuilder();
 			Stack<bool> groups = new Stack<bool>();
 			bool	skip = false, fallback = false;
 			string	word, chr;
