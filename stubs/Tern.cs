@@ -319,7 +319,6 @@ namespace SubSystems.TE {
 
 		void DrawPage(Image image, int page, int dpi, int zoom)
 		{
-			int		y = MargTop, LineHeight = LineHig();
 			float	scale = dpi * zoom / 1440000f;
 
 			using (Graphics g = Graphics.FromImage(image))
@@ -328,10 +327,7 @@ namespace SubSystems.TE {
 				using (Brush bk = new SolidBrush(BkColor))
 					g.FillRectangle(bk, 0, 0, PageWidth, PageHeight);
 				DrawMargin(g, brush, Part(page == 0 && Part(FIRST_HDR).Length > 0 ? FIRST_HDR : HDR), 0, MargTop);
-				foreach (string line in pages[page]) {
-					TextLine(g, brush, line, MargLeft, y);
-					y += LineHeight;
-				}
+				DrawLines(g, brush, pages[page], MargTop);
 				DrawMargin(g, brush, Part(page == 0 && Part(FIRST_FTR).Length > 0 ? FIRST_FTR : FTR), PageHeight - MargBot, MargBot);
 			}
 		}
@@ -340,8 +336,14 @@ namespace SubSystems.TE {
 		void DrawMargin(Graphics g, Brush brush, string text, int top, int height)
 		{
 			string[] lines = text.TrimEnd('\n').Split('\n');
-			int		LineHeight = LineHig();
-			int		y = top + (height - lines.Length * LineHeight) / 2;
+
+			DrawLines(g, brush, lines, top + (height - lines.Length * LineHig()) / 2);
+		}
+
+		// draws lines one below the other from y
+		void DrawLines(Graphics g, Brush brush, IEnumerable<string> lines, int y)
+		{
+			int LineHeight = LineHig();
 
 			foreach (string line in lines) {
 				TextLine(g, brush, line, MargLeft, y);
