@@ -262,6 +262,7 @@ namespace SubSystems.RI {
 			if (!InitConversion())
 				return (0);
 			if (!tern.ReadTerFile(target)) {
+				CloseFile();
 				PrintError(MSG_READ_ERROR, null, null);
 				return (0);
 			}
@@ -292,7 +293,7 @@ namespace SubSystems.RI {
 		
 		public Image RisGetPageImage(int PageNo)
 		{
-			Bitmap image;
+			Bitmap image, clone;
 			PixelFormat format;
 			int		wid, hig;
 			
@@ -315,7 +316,9 @@ namespace SubSystems.RI {
 					return (image);
 				wid = image.Size.Width;
 				hig = image.Size.Height;
-				return (image.Clone(new Rectangle(0, 0, wid, hig), format));
+				clone = image.Clone(new Rectangle(0, 0, wid, hig), format);
+				image.Dispose();
+				return (clone);
 			}
 			return (null);
 		}
@@ -339,8 +342,7 @@ namespace SubSystems.RI {
 					bytes = new byte[size];
 					Win32.GetEnhMetaFileBits(hMF, size, bytes);
 					Win32.DeleteEnhMetaFile(hMF);
-					RisWriteToFile(file, bytes);
-					ok = true;
+					ok = RisWriteToFile(file, bytes);
 				}
 				catch (Exception) {
 				}
@@ -549,7 +551,7 @@ namespace SubSystems.RI {
 				bytes[i] = (byte)PdfString[i];
 			BinaryWriter bw = null;
 			try	 {
-				FileStream fs = new FileStream(file, FileMode.Create, FileAccess.Write);
+				using (FileStream fs = new FileStream(file, FileMode.Create, FileAccess.Write))
 				if ((bw = new BinaryWriter(fs)) != null)
 				{
 					bw.Write(bytes);
@@ -569,7 +571,7 @@ namespace SubSystems.RI {
 
 			BinaryWriter bw = null;
 			try	 {
-				FileStream fs = new FileStream(file, FileMode.Create, FileAccess.Write);
+				using (FileStream fs = new FileStream(file, FileMode.Create, FileAccess.Write))
 				if ((bw = new BinaryWriter(fs)) != null) {
 					bw.Write(bytes);
 					bw.Close();
@@ -677,8 +679,10 @@ namespace SubSystems.RI {
 				return (false);
 			inp = null;
 			if ((inp = new StreamReader(InpFile)) != null) {
-				if (l != inp.Read(buf, 0, l))
+				if (l != inp.Read(buf, 0, l)) {
+					inp.Close();
 					return (false);
+				}
 				pSign = new string(buf, 0, l);
 				inp.Close();
 				return (true);
