@@ -22,7 +22,6 @@ namespace SubSystems.TE {
 		const char HDR = '\u0011';
 		const char FTR = '\u0010';
 
-		int[]	flags = new int[9];
 		Dictionary<char, string> parts = new Dictionary<char, string>();
 		char	InsertPos = BODY;
 		List<List<string>> pages = new List<List<string>>();
@@ -35,8 +34,6 @@ namespace SubSystems.TE {
 		int		PageWidth = 12240, PageHeight = 15840;
 		int		MargLeft = 1440, MargRight = 1440, MargTop = 1440, MargBot = 1440;
 		bool	AutoWidth;
-		bool	PrintPreview;
-		bool	modified;
 
 		public int Width { get; set; }
 		public bool UseWindow { get; set; }
@@ -59,17 +56,15 @@ namespace SubSystems.TE {
 			return (false);
 		}
 
-		public int TerSetFlags(bool set, int bits) { return (SetFlags(1, set, bits)); }
-		public int TerSetFlags2(bool set, int bits) { return (SetFlags(2, set, bits)); }
-		public int TerSetFlags3(bool set, int bits) { return (SetFlags(3, set, bits)); }
-		public int TerSetFlags4(bool set, int bits) { return (SetFlags(4, set, bits)); }
-		public int TerSetFlags5(bool set, int bits) { return (SetFlags(5, set, bits)); }
-		public int TerSetFlags8(bool set, int bits) { return (SetFlags(8, set, bits)); }
-
-		int SetFlags(int word, bool set, int bits)
-		{
-			return (flags[word] = set ? flags[word] | bits : flags[word] & ~bits);
-		}
+		// the stand-in has none of these options, nor an editing or preview state
+		public bool TerSetFlags(bool set, int bits) { return (true); }
+		public bool TerSetFlags2(bool set, int bits) { return (true); }
+		public bool TerSetFlags3(bool set, int bits) { return (true); }
+		public bool TerSetFlags4(bool set, int bits) { return (true); }
+		public bool TerSetFlags5(bool set, int bits) { return (true); }
+		public bool TerSetFlags8(bool set, int bits) { return (true); }
+		public bool TerSetPrintPreview(bool on) { return (true); }
+		public bool TerSetModify(bool on) { return (true); }
 
 		public bool TerSetDefTabWidth(int twips, bool repaint)
 		{
@@ -210,18 +205,6 @@ namespace SubSystems.TE {
 		public bool TerSetPageBkColor(Color color)
 		{
 			BkColor = color;
-			return (true);
-		}
-
-		public bool TerSetPrintPreview(bool on)
-		{
-			PrintPreview = on;
-			return (true);
-		}
-
-		public bool TerSetModify(bool on)
-		{
-			modified = on;
 			return (true);
 		}
 
