@@ -711,7 +711,6 @@ namespace SubSystems.RI {
 		public bool OurPrintf(params object[] msg)
 		{
 			string	str = "";
-			object	obj;
 			foreach (object o in msg) {
 				if (str.Length > 0)
 					str += " ";
@@ -720,7 +719,7 @@ namespace SubSystems.RI {
 				else str += "null object";
 			}
 			
-			return(OurPrintf((object)str, false));
+			return(OurPrintf(str, false));
 			
 		}
 		public bool LogPrintf(params object[] msg)
@@ -734,7 +733,7 @@ namespace SubSystems.RI {
 				else str += "null object";
 			}
 			
-			return(OurPrintf((object)str, true));
+			return(OurPrintf(str, true));
 		}
 
 		public static bool StcPrintf(params object[] msg)
@@ -748,7 +747,7 @@ namespace SubSystems.RI {
 				else str += "null object";
 			}
 			
-			return(OurPrintf((object)str, false));
+			return(OurPrintf(str, false));
 		}
 
 		static bool OurPrintf(object msg, bool LogIt)
@@ -1448,7 +1447,7 @@ namespace SubSystems.RI {
 			val = (long)x * y;
 			rem = val % z;
 			num = val / z;
-			if (rem >= (long)(z/2))
+			if (rem >= z/2)
 				num++;
 			return ((int)num);
 		}
