@@ -99,10 +99,10 @@ namespace SubSystems.RI {
 			PaperSet = OrientSet = MarginSet = false;
 			HdrFtr = new StrHdrFtr [4];
 			for (int i = 0; i < 4; i++) HdrFtr[i] = new StrHdrFtr();
-				HdrFtr[0].HdrFtrChar = '\u0019';
-				HdrFtr[1].HdrFtrChar = '\u001A';
-				HdrFtr[2].HdrFtrChar = '\u0011';
-				HdrFtr[3].HdrFtrChar = '\u0010';
+			HdrFtr[HF_FIRST_HDR].HdrFtrChar = '\u0019';
+			HdrFtr[HF_FIRST_FTR].HdrFtrChar = '\u001A';
+			HdrFtr[HF_HDR].HdrFtrChar = '\u0011';
+			HdrFtr[HF_FTR].HdrFtrChar = '\u0010';
 
 			InServer = false;
 		}
