@@ -359,7 +359,7 @@ namespace SubSystems.RI {
 			int		len = 0;
 			MemoryStream MemStm;
 			int		threadid;
-			string	InpFile;
+			string	TempFile;
 			
 			if (!FileOpened || tern == null || image == null)
 				return (null);
@@ -375,20 +375,20 @@ namespace SubSystems.RI {
 				bytes = MemStm.ToArray();
 			else {
 				threadid = Thread.CurrentThread.GetHashCode();
-				InpFile = "";
+				TempFile = "";
 				if (PropProjectFolder.Length > 0)
-					InpFile = PropProjectFolder + "\\HIS_" + threadid.ToString() + ".tmp";
+					TempFile = PropProjectFolder + "\\HIS_" + threadid.ToString() + ".tmp";
 				else
-					InpFile = "HIS_" + threadid.ToString() + ".tmp";
+					TempFile = "HIS_" + threadid.ToString() + ".tmp";
 				try {
-					image.Save (InpFile, ImageFmt);
+					image.Save (TempFile, ImageFmt);
 					ok = true;
 				}
 				catch (Exception) {
 				}
 				if (ok)
-					bytes = tern.TerFileToMemBytes(InpFile, ref len);
-				File.Delete(InpFile);
+					bytes = tern.TerFileToMemBytes(TempFile, ref len);
+				File.Delete(TempFile);
 			}
 			MemStm.Close();
 			return (bytes);
@@ -419,13 +419,13 @@ namespace SubSystems.RI {
 			
 			SetPaper(tern);
 			for (i = 0; i < 4; i++) {
-				if (HdrFtr[i].ptr == null || HdrFtr[i].ptr.Length == 0)
+				if (HdrFtr[i].text == null || HdrFtr[i].text.Length == 0)
 					continue;
 				tern.TerPosHdrFtrEx (0, HdrFtr[i].HdrFtrChar, 0, false);
 				if (HdrFtr[i].type == HFTYPE_TEXT)
-					tern.InsertTerText (HdrFtr[i].ptr, false);
+					tern.InsertTerText (HdrFtr[i].text, false);
 				else
-					tern.InsertRtfBuf (HdrFtr[i].ptr, -1, -1, false);
+					tern.InsertRtfBuf (HdrFtr[i].text, -1, -1, false);
 			}
 			if (PropShrinkToFit) {
 				tern.TerRepaginate(true);
@@ -499,7 +499,7 @@ namespace SubSystems.RI {
 			if (HfId < HF_FIRST_HDR || HfId >= 4)
 				return (false);
 			HdrFtr[HfId].type = type;
-			HdrFtr[HfId].ptr = text;
+			HdrFtr[HfId].text = text;
 			return (true);
 		}
 		
@@ -1437,7 +1437,7 @@ namespace SubSystems.RI {
         {
             internal char HdrFtrChar;
             internal int	type;
-            internal string ptr;
+            internal string text;
         }
 		internal int MulDiv (int x, int y, int z)
 		{
