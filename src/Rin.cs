@@ -375,7 +375,6 @@ namespace SubSystems.RI {
 				bytes = MemStm.ToArray();
 			else {
 				threadid = Thread.CurrentThread.GetHashCode();
-				TempFile = "";
 				if (PropProjectFolder.Length > 0)
 					TempFile = PropProjectFolder + "\\HIS_" + threadid.ToString() + ".tmp";
 				else
@@ -399,7 +398,6 @@ namespace SubSystems.RI {
 			int i, len;
 			byte[] bytes = RisImageToBytes(image);
 			char[]	cbuf;
-			string	str;
 
 			if (bytes == null)
 				return (null);
@@ -407,8 +405,7 @@ namespace SubSystems.RI {
 			cbuf = new char[len];
 			for (i = 0; i < len; i++)
 				cbuf[i] = (char)bytes[i];
-			str = new string(cbuf);
-			return (str);
+			return (new string(cbuf));
 		}
 
 		// Internal Methods
